@@ -24,7 +24,7 @@ check "smoke: server stopped" stopped 8790
 copy hold; launch 8791
 check "hold: .smoke-ready.txt" eventually [ -f "$dir/windows/.smoke-ready.txt" ]
 check "hold: /api/status has an instanceId" has_instance 8791
-kill -9 "$pid"
+kill -9 "$pid"; wait "$pid" 2>/dev/null
 check "hold: killing the launcher ends its server" eventually stopped 8791
 
 copy killed; launch 8792
