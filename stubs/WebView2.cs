@@ -55,7 +55,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2
     {
         // Runs in Node.js before the page's script: location, a fetch relative to it and chrome.webview.postMessage.
-        private const string Page = @"const page = new URL(process.env.AKAPEN_PAGE), send = item => process.stdout.write(JSON.stringify(item) + '\n'), get = fetch;
+        private const string Prelude = @"const page = new URL(process.env.AKAPEN_PAGE), send = item => process.stdout.write(JSON.stringify(item) + '\n'), get = fetch;
 Object.assign(globalThis, { location: page, fetch: (input, init) => get(new URL(input, page), init), chrome: { webview: { postMessage: message => send({ message }) } } });
 let source = ''; process.stdin.on('data', data => source += data).on('end', () => send({ result: JSON.stringify(require('vm').runInThisContext(source)) ?? 'null' }));";
         private readonly WebView2 view;
@@ -93,7 +93,7 @@ let source = ''; process.stdin.on('data', data => source += data).on('end', () =
 
         public Task<string> ExecuteScriptAsync(string script)
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo("node", "-e \"" + Page + "\"");
+            ProcessStartInfo startInfo = new ProcessStartInfo("node", "-e \"" + Prelude + "\"");
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardInput = true;
             startInfo.RedirectStandardOutput = true;
