@@ -1,13 +1,7 @@
 using System;
-using System.Dynamic;
 using System.IO;
-using System.Net.Http;
-using System.Security.Principal;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 internal static class Program {
     internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
